@@ -72,5 +72,49 @@ namespace Fenmelin.Tests
         {
             Assert.Throws<Exception>(() => FenmelinMessageBox.Show("Text", "Title", FenmelinMessageBox.eDialogButtons.OK, new Bitmap(129, 10)));
         }
+
+        [Fact]
+        public void HelpBoxShowsTitleAndAppendedTextInOrder()
+        {
+            using (var box = new FenmelinHelpBox("Calibration"))
+            {
+                box.appendText("Regular ");
+                box.appendBoldText("Bold");
+                box.Show();
+                Application.DoEvents();
+
+                var text = (RichTextBox)box.Controls["richTextBoxInfo"];
+                Assert.Equal("Calibration", box.Controls["labelTitle"].Text);
+                // Mono's RichTextBox does not carry SelectionFont into AppendText, so only the order is checked.
+                Assert.Equal("Regular Bold", text.Text);
+            }
+        }
+
+        [Fact]
+        public void ProgBarAddsReportsClampsAtMaxAndCancelsTheToken()
+        {
+            using (var bar = new ProgBar())
+            using (var source = new System.Threading.CancellationTokenSource())
+            {
+                bar.setMax(10);
+                IProgress<int> progress = bar;
+                progress.Report(4);
+                progress.Report(4);
+                Assert.Equal(8, bar.Value);
+                progress.Report(4);
+                Assert.Equal(10, bar.Value);
+                bar.set(3);
+                bar.increment();
+                Assert.Equal(4, bar.Value);
+                bar.set(25);
+                Assert.Equal(10, bar.Value);
+
+                bar.setCancellationSource(source);
+                bar.Show();
+                Application.DoEvents();
+                ((Button)bar.Controls["buttonCancel"]).PerformClick();
+                Assert.True(source.IsCancellationRequested);
+            }
+        }
     }
 }
