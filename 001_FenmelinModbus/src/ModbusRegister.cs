@@ -236,7 +236,8 @@ namespace Fenmelin.Modbus
                     result = System.Text.Encoding.Default.GetString(str);
                     break;
                 case "System.Boolean":
-                    result = BitConverter.ToBoolean(data, offset);
+                    // The value is the low byte, after the high byte at offset.
+                    result = BitConverter.ToBoolean(data, offset + 1);
                     break;
             }
             return result;
@@ -313,9 +314,8 @@ namespace Fenmelin.Modbus
                     o = System.Text.Encoding.ASCII.GetBytes(att);
                     break;
                 case "System.Byte[]":
-                    // Gives a char array, not bytes, so a value exported as "1,2" comes back as
-                    // its characters.
-                    o = (att).ToCharArray();
+                    // Parses the comma-separated decimals that ExportValue writes, e.g. "1,2".
+                    o = att.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(byte.Parse).ToArray();
                     break;
                 case "System.Int16":
                     short a;
