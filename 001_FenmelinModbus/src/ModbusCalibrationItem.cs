@@ -142,8 +142,8 @@ namespace Fenmelin.Modbus
                         // leaves them untouched.
                         int seconds = (int)BitConverter.ToUInt32(Value, 0);
 
-                        // Folds whole days away, but exactly 86400 stays and prints as "24:00:00".
-                        while (seconds > 24 * 60 * 60)
+                        // Folds whole days away, so exactly 86400 prints as "00:00:00".
+                        while (seconds >= 24 * 60 * 60)
                         { seconds -= 24 * 60 * 60; }
 
                         int hh = seconds / 60 / 60;
@@ -261,9 +261,6 @@ namespace Fenmelin.Modbus
                     TimeSpan span = time.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                     UInt32 dateTime = (UInt32)span.TotalSeconds;   // seconds after 1/1/1970
                     this.Value = BitConverter.GetBytes(dateTime);
-                    // Stored big-endian here, while getStringValue reads the buffer in machine
-                    // order, so a round trip does not return the same date.
-                    Array.Reverse(Value);
                     break;
             }
         }
