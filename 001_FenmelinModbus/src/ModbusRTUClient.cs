@@ -225,6 +225,10 @@ namespace Fenmelin.Modbus
             {
                 dataError = "COM Port is already open.";
             }
+            catch (System.IO.IOException)
+            {
+                dataError = "COM Port could not be opened. Please check COM port is correct.";
+            }
 
             if (dataError.Length > 2)
             {

@@ -1,0 +1,94 @@
+using System;
+using Fenmelin.Modbus;
+using Xunit;
+
+namespace Fenmelin.Tests
+{
+    // These run against the stand-ins that stubs/standins.sh starts (see README.md).
+    public class ModbusClientTests
+    {
+        internal static string Env(string name)
+        {
+            var value = Environment.GetEnvironmentVariable(name);
+            Assert.False(string.IsNullOrEmpty(value), name + " is not set: run the tests through stubs/standins.sh");
+            return value;
+        }
+
+        private static ModbusRTUClient Connected(string portVariable)
+        {
+            var client = new ModbusRTUClient(1, Env(portVariable), 9600, ModbusRTUClient.RtuDataFormat.EightN1);
+            Assert.Equal("", client.Connect(1));
+            return client;
+        }
+
+        [Fact]
+        public void ConnectsAndDisconnectsAndReportsAMissingPort()
+        {
+            var client = new ModbusRTUClient(1, "/dev/ttyMissing", 115200, ModbusRTUClient.RtuDataFormat.EightE1);
+            Assert.Equal(4, client.getBaudRateIndex(null));
+            Assert.NotEqual("", client.Connect(1));
+            Assert.False(client.IsConnected());
+            Assert.Null(client.ReadRegister<ushort>(6));
+
+            client.setComport(Env("FENMELIN_MODBUS_PORT"));
+            client.setBaudRate(9600);
+            client.setDataFormat(ModbusRTUClient.RtuDataFormat.EightN1);
+            Assert.Equal("", client.Connect(1));
+            Assert.True(client.IsConnected());
+            client.Disconnect();
+            Assert.False(client.IsConnected());
+        }
+
+        [Fact]
+        public void ReadsTheValuesTheDeviceHolds()
+        {
+            var client = Connected("FENMELIN_MODBUS_PORT");
+            try
+            {
+                Assert.Equal(new[] { 1.5f }, client.ReadRegister<float>(0));
+                Assert.False(client.ReadTimeout || client.CrcError);
+                Assert.Equal(new[] { -2 }, client.ReadRegister<int>(2));
+                Assert.Equal(new[] { 0x01020304u }, client.ReadRegister<uint>(4));
+                Assert.Equal(new ushort[] { 1234 }, client.ReadRegister<ushort>(6));
+                Assert.Equal(new byte[] { 0xD2, 0x04 }, client.ReadRegister<byte[]>(6)[0]);
+            }
+            finally
+            {
+                client.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void WrittenValuesReadBack()
+        {
+            var client = Connected("FENMELIN_MODBUS_PORT");
+            try
+            {
+                Assert.Equal(1, client.WriteRegister<float>(100, 2.25f));
+                Assert.Equal(1, client.WriteRegister<ushort>(102, 4321, true));
+                Assert.Equal(new[] { 2.25f }, client.ReadRegister<float>(100));
+                Assert.Equal(new ushort[] { 4321 }, client.ReadRegister<ushort>(102));
+            }
+            finally
+            {
+                client.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void SendFrameReturnsTheParsedReply()
+        {
+            var client = Connected("FENMELIN_MODBUS_PORT");
+            try
+            {
+                var reply = client.SendFrame(new ModbusFrame(1, FunctionCode.ReadHoldingRegisters, new byte[] { 0, 6, 0, 1 }));
+                Assert.Equal(FunctionCode.ReadHoldingRegisters, reply.FunctionCode);
+                Assert.Equal(new byte[] { 2, 0x04, 0xD2 }, reply.Data);
+            }
+            finally
+            {
+                client.Disconnect();
+            }
+        }
+    }
+}
