@@ -59,6 +59,21 @@ namespace Fenmelin.Tests
         }
 
         [Fact]
+        public void ReadsDiscreteInputsOnAndOff()
+        {
+            var client = Connected("FENMELIN_MODBUS_PORT");
+            try
+            {
+                Assert.Equal((ushort?)1, client.ReadDiscreteInput(0));
+                Assert.Equal((ushort?)0, client.ReadDiscreteInput(1));
+            }
+            finally
+            {
+                client.Disconnect();
+            }
+        }
+
+        [Fact]
         public void WrittenValuesReadBack()
         {
             var client = Connected("FENMELIN_MODBUS_PORT");

@@ -288,9 +288,9 @@ namespace Fenmelin.Modbus
         {
             ModbusFrame frame = new ModbusFrame();
 
-            // The shortest accepted frame is 7 bytes; shorter input is reported as Timeout, not as
-            // an error.
-            if (length < 7)        // minimum frame length
+            // The shortest accepted frame is 6 bytes, a one-byte read reply; shorter input is
+            // reported as Timeout, not as an error.
+            if (length < 6)        // minimum frame length
             {
                 frame.FunctionCode = FunctionCode.Timeout;
                 return frame;
