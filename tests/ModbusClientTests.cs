@@ -81,8 +81,10 @@ namespace Fenmelin.Tests
             {
                 Assert.Equal(1, client.WriteRegister<float>(100, 2.25f));
                 Assert.Equal(1, client.WriteRegister<ushort>(102, 4321, true));
+                Assert.Equal(1, client.WriteRegister<uint>(104, 0x0A0B0C0Du));
                 Assert.Equal(new[] { 2.25f }, client.ReadRegister<float>(100));
                 Assert.Equal(new ushort[] { 4321 }, client.ReadRegister<ushort>(102));
+                Assert.Equal(new[] { 0x0A0B0C0Du }, client.ReadRegister<uint>(104));
             }
             finally
             {
@@ -99,6 +101,27 @@ namespace Fenmelin.Tests
                 var reply = client.SendFrame(new ModbusFrame(1, FunctionCode.ReadHoldingRegisters, new byte[] { 0, 6, 0, 1 }));
                 Assert.Equal(FunctionCode.ReadHoldingRegisters, reply.FunctionCode);
                 Assert.Equal(new byte[] { 2, 0x04, 0xD2 }, reply.Data);
+            }
+            finally
+            {
+                client.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void SendFrameWaitsForTheTimeoutItIsGiven()
+        {
+            var client = Connected("FENMELIN_SILENT_PORT");
+            try
+            {
+                var request = new ModbusFrame(1, FunctionCode.ReadHoldingRegisters, new byte[] { 0, 0, 0, 1 });
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                Assert.Null(client.SendFrame(request));
+                var defaultWait = watch.Elapsed;
+
+                watch.Restart();
+                Assert.Null(client.SendFrame(request, TimeSpan.FromMilliseconds(100)));
+                Assert.True(watch.Elapsed.Ticks * 4 < defaultWait.Ticks, watch.Elapsed + " against the default " + defaultWait);
             }
             finally
             {

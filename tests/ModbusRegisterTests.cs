@@ -41,6 +41,7 @@ namespace Fenmelin.Tests
             var values = ModbusRegister.GetValues(registers, block, 0);
 
             Assert.Equal(new object[] { 1.5f, (ushort)1234, (short)-2, 0x01020304u, "AB", true }, registers.Select(r => values[r]));
+            Assert.Equal(block.Skip(8).Take(4), ModbusRegister.GetBytes(0x01020304u));
         }
 
         [Fact]

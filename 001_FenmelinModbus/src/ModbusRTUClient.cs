@@ -35,8 +35,8 @@ namespace Fenmelin.Modbus
         private int DATA_PACKETSIZE = 4;
         public string dataError = "";
         /// <summary>
-        /// Two seconds unless the constructor with a timeout overrides it. SendFrame uses this
-        /// value for the reply wait even when a different timeout is passed in.
+        /// Two seconds unless the constructor with a timeout overrides it. SendFrame waits this
+        /// long for a reply when no timeout is passed in.
         /// </summary>
         private TimeSpan _defaultTimeout= new TimeSpan(0, 0, 2);
         /// <summary>
@@ -449,8 +449,7 @@ namespace Fenmelin.Modbus
                 var send = command.GetRtuBytes();
                 _client.Write(send, 0, send.Length);
 
-                // Uses _defaultTimeout, not the timeout parameter.
-                DateTime timeOutTime = DateTime.Now.Add(_defaultTimeout);
+                DateTime timeOutTime = DateTime.Now.Add(timeout ?? _defaultTimeout);
                 var data = new byte[1024];
                 bool incomplete = true;
                 bool header_rx = false;

@@ -170,7 +170,9 @@ namespace Fenmelin.Modbus
                     Array.Reverse(u);
                     return u;
                 case "System.UInt32":
-                    return BitConverter.GetBytes((uint)value);
+                    b = BitConverter.GetBytes((uint)value);
+                    Array.Reverse(b);
+                    return b;
                 case "System.String":
                     v = System.Text.Encoding.Default.GetBytes((string)value);
                     b = new byte[v.Length + 1];
