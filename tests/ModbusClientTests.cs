@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Fenmelin.Modbus;
 using Xunit;
 
@@ -126,6 +127,26 @@ namespace Fenmelin.Tests
             finally
             {
                 client.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void WriteRegisterSendsAWriteFrameAndTheBootloadFormGivesMinusOneWithoutReply()
+        {
+            using (var peer = new System.IO.Ports.SerialPort(Env("FENMELIN_SILENT_PEER")) { ReadTimeout = 1000 })
+            {
+                peer.Open();
+                peer.DiscardInBuffer();
+                var client = new ModbusRTUClient(1, Env("FENMELIN_SILENT_PORT"), 9600, ModbusRTUClient.RtuDataFormat.EightN1, TimeSpan.FromMilliseconds(200));
+                client.Connect(1);
+                Assert.Equal(-1, client.WriteRegister<float>(100, 1.5f, true));
+                client.Disconnect();
+
+                var sent = new byte[13];
+                for (int n = 0; n < sent.Length; )
+                    n += peer.Read(sent, n, sent.Length - n);
+                // Unit, function 16, start 100, count 2, byte count 4, then 1.5f; the CRC follows.
+                Assert.Equal(new byte[] { 1, 0x10, 0, 100, 0, 2, 4, 0x3F, 0xC0, 0, 0 }, sent.Take(11));
             }
         }
     }

@@ -116,5 +116,18 @@ namespace Fenmelin.Tests
                 Assert.True(source.IsCancellationRequested);
             }
         }
+
+        [Fact]
+        public void ComPortListFillsTheComboBoxAndLabel()
+        {
+            string[] names = System.IO.Ports.SerialPort.GetPortNames();
+            var box = new ComboBox();
+            var label = new Label();
+            ComPort.getComPorts(box, label);
+
+            Assert.Equal(names, box.Items.Cast<string>());
+            Assert.Equal(names.Length > 0 ? 0 : -1, box.SelectedIndex);
+            Assert.Equal(names.Length == 0 ? "No COM ports found" : "Found " + names.Length + " COM port" + (names.Length == 1 ? "" : "s"), label.Text);
+        }
     }
 }
