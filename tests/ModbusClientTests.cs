@@ -15,11 +15,18 @@ namespace Fenmelin.Tests
             return value;
         }
 
-        private static ModbusRTUClient Connected(string portVariable)
+        private static void WithClient(string portVariable, Action<ModbusRTUClient> use)
         {
             var client = new ModbusRTUClient(1, Env(portVariable), 9600, ModbusRTUClient.RtuDataFormat.EightN1);
             Assert.Equal("", client.Connect(1));
-            return client;
+            try
+            {
+                use(client);
+            }
+            finally
+            {
+                client.Disconnect();
+            }
         }
 
         [Fact]
@@ -43,8 +50,7 @@ namespace Fenmelin.Tests
         [Fact]
         public void ReadsTheValuesTheDeviceHolds()
         {
-            var client = Connected("FENMELIN_MODBUS_PORT");
-            try
+            WithClient("FENMELIN_MODBUS_PORT", client =>
             {
                 Assert.Equal(new[] { 1.5f }, client.ReadRegister<float>(0));
                 Assert.False(client.ReadTimeout || client.CrcError);
@@ -52,33 +58,23 @@ namespace Fenmelin.Tests
                 Assert.Equal(new[] { 0x01020304u }, client.ReadRegister<uint>(4));
                 Assert.Equal(new ushort[] { 1234 }, client.ReadRegister<ushort>(6));
                 Assert.Equal(new byte[] { 0xD2, 0x04 }, client.ReadRegister<byte[]>(6)[0]);
-            }
-            finally
-            {
-                client.Disconnect();
-            }
+            });
         }
 
         [Fact]
         public void ReadsDiscreteInputsOnAndOff()
         {
-            var client = Connected("FENMELIN_MODBUS_PORT");
-            try
+            WithClient("FENMELIN_MODBUS_PORT", client =>
             {
                 Assert.Equal((ushort?)1, client.ReadDiscreteInput(0));
                 Assert.Equal((ushort?)0, client.ReadDiscreteInput(1));
-            }
-            finally
-            {
-                client.Disconnect();
-            }
+            });
         }
 
         [Fact]
         public void WrittenValuesReadBack()
         {
-            var client = Connected("FENMELIN_MODBUS_PORT");
-            try
+            WithClient("FENMELIN_MODBUS_PORT", client =>
             {
                 Assert.Equal(1, client.WriteRegister<float>(100, 2.25f));
                 Assert.Equal(1, client.WriteRegister<ushort>(102, 4321, true));
@@ -86,48 +82,34 @@ namespace Fenmelin.Tests
                 Assert.Equal(new[] { 2.25f }, client.ReadRegister<float>(100));
                 Assert.Equal(new ushort[] { 4321 }, client.ReadRegister<ushort>(102));
                 Assert.Equal(new[] { 0x0A0B0C0Du }, client.ReadRegister<uint>(104));
-            }
-            finally
-            {
-                client.Disconnect();
-            }
+            });
         }
 
         [Fact]
         public void SendFrameReturnsTheParsedReply()
         {
-            var client = Connected("FENMELIN_MODBUS_PORT");
-            try
+            WithClient("FENMELIN_MODBUS_PORT", client =>
             {
                 var reply = client.SendFrame(new ModbusFrame(1, FunctionCode.ReadHoldingRegisters, new byte[] { 0, 6, 0, 1 }));
                 Assert.Equal(FunctionCode.ReadHoldingRegisters, reply.FunctionCode);
                 Assert.Equal(new byte[] { 2, 0x04, 0xD2 }, reply.Data);
-            }
-            finally
-            {
-                client.Disconnect();
-            }
+            });
         }
 
         [Fact]
         public void SendFrameWaitsForTheTimeoutItIsGiven()
         {
-            var client = Connected("FENMELIN_SILENT_PORT");
-            try
+            WithClient("FENMELIN_SILENT_PORT", client =>
             {
                 var request = new ModbusFrame(1, FunctionCode.ReadHoldingRegisters, new byte[] { 0, 0, 0, 1 });
                 var watch = System.Diagnostics.Stopwatch.StartNew();
                 Assert.Null(client.SendFrame(request));
                 var defaultWait = watch.Elapsed;
-
+    
                 watch.Restart();
                 Assert.Null(client.SendFrame(request, TimeSpan.FromMilliseconds(100)));
                 Assert.True(watch.Elapsed.Ticks * 4 < defaultWait.Ticks, watch.Elapsed + " against the default " + defaultWait);
-            }
-            finally
-            {
-                client.Disconnect();
-            }
+            });
         }
 
         [Fact]
