@@ -109,11 +109,15 @@ namespace Fenmelin.Tests
                 bar.set(25);
                 Assert.Equal(10, bar.Value);
 
+                object clicked = null;
+                bar.OnCancelClick = (sender, e) => clicked = sender;
                 bar.setCancellationSource(source);
                 bar.Show();
                 Application.DoEvents();
-                ((Button)bar.Controls["buttonCancel"]).PerformClick();
+                var cancel = (Button)bar.Controls["buttonCancel"];
+                cancel.PerformClick();
                 Assert.True(source.IsCancellationRequested);
+                Assert.Same(cancel, clicked);
             }
         }
 

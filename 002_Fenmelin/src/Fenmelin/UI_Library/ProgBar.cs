@@ -61,7 +61,8 @@ namespace Fenmelin.UI_Library
 
 		private void buttonCancel_Click(object sender, EventArgs e)
 		{
-			// This only signals the token and does nothing if no source was set.
+			// Tells the caller through OnCancelClick, when set, and signals the token, when a source was set.
+			OnCancelClick?.Invoke(sender, e);
 			cTokenSrc?.Cancel();
 		}
 
