@@ -30,6 +30,8 @@ namespace Fenmelin.Tests
             Assert.Equal("01:02:05", time.getStringValue());
             time.setValue(86400u);
             Assert.Equal("00:00:00", time.getStringValue());
+            time.setValue(BitConverter.GetBytes(60u));
+            Assert.Equal("00:01:00", time.getStringValue());
         }
 
         [Fact]

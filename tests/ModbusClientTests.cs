@@ -93,6 +93,14 @@ namespace Fenmelin.Tests
                 var reply = client.SendFrame(new ModbusFrame(1, FunctionCode.ReadHoldingRegisters, new byte[] { 0, 6, 0, 1 }));
                 Assert.Equal(FunctionCode.ReadHoldingRegisters, reply.FunctionCode);
                 Assert.Equal(new byte[] { 2, 0x04, 0xD2 }, reply.Data);
+
+                // Read 6..7 and write 108: the reply carries a byte count like a read.
+                reply = client.SendFrame(new ModbusFrame(1, FunctionCode.ReadWriteMultipleRegisters, new byte[] { 0, 6, 0, 2, 0, 108, 0, 1, 2, 0, 9 }));
+                Assert.Equal(FunctionCode.ReadWriteMultipleRegisters, reply.FunctionCode);
+                Assert.Equal(new byte[] { 4, 0x04, 0xD2, 0, 0 }, reply.Data);
+
+                // A register the device does not hold: its five-byte exception reply is not dropped.
+                Assert.NotNull(client.SendFrame(new ModbusFrame(1, FunctionCode.ReadHoldingRegisters, new byte[] { 0x10, 0, 0, 1 })));
             });
         }
 
@@ -122,6 +130,7 @@ namespace Fenmelin.Tests
                 var client = new ModbusRTUClient(1, Env("FENMELIN_SILENT_PORT"), 9600, ModbusRTUClient.RtuDataFormat.EightN1, TimeSpan.FromMilliseconds(200));
                 client.Connect(1);
                 Assert.Equal(-1, client.WriteRegister<float>(100, 1.5f, true));
+                Assert.Equal(0, client.WriteRegister<float>(100, 1.5f));
                 client.Disconnect();
 
                 var sent = new byte[13];

@@ -67,8 +67,7 @@ namespace Fenmelin.Modbus
             this.Value = new byte[0];
             this.Register = address;
             this.ValueType = sizeType;
-            // Size and MaxSize follow the value format; only String takes the caller's maxSize,
-            // and Time falls through with the empty buffer.
+            // Size and MaxSize follow the value format; only String takes the caller's maxSize.
             switch (this.ValueType)
             {
                 case RegisterValueType.Float:
@@ -83,9 +82,10 @@ namespace Fenmelin.Modbus
                     this.Value = BitConverter.GetBytes((ushort)0);
                     break;
                 case RegisterValueType.Date:
+                case RegisterValueType.Time:
                     this.Size = 4;
                     MaxSize = 4;
-                    // Zero seconds, which getStringValue shows as 1970-01-01 in UTC.
+                    // Zero seconds, which getStringValue shows as 1970-01-01 in UTC or 00:00:00.
                     Value = BitConverter.GetBytes(0);   // epoch date
                     break;
                 case RegisterValueType.U32:
@@ -225,8 +225,6 @@ namespace Fenmelin.Modbus
         /// </summary>
         public void setValue(string s)
         {
-            // For numeric formats Size ends up as the text length, not the byte count.
-            this.Size = s.Length;
             switch (this.ValueType)
             {
                 case RegisterValueType.Float:
@@ -263,6 +261,7 @@ namespace Fenmelin.Modbus
                     this.Value = BitConverter.GetBytes(dateTime);
                     break;
             }
+            this.Size = this.Value.Length;
         }
     }
 }

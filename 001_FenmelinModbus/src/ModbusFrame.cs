@@ -301,9 +301,10 @@ namespace Fenmelin.Modbus
             frame.FunctionCode = (FunctionCode)data[(int)RtuMap.FunctionCode];
 
 
-            // Function codes above ReadInputRegister are taken as 4 data bytes; read replies use
-            // the byte count in data[2] plus that byte itself.
-            int requestedLength = frame.FunctionCode > FunctionCode.ReadInputRegister ? 4 : data[2] + 1;       // plus data[2] for read data length response (bytes)
+            // Function codes above ReadInputRegister, but for ReadWriteMultipleRegisters, are taken
+            // as 4 data bytes; read and read/write replies use the byte count in data[2] plus that
+            // byte itself.
+            int requestedLength = frame.FunctionCode > FunctionCode.ReadInputRegister && frame.FunctionCode != FunctionCode.ReadWriteMultipleRegisters ? 4 : data[2] + 1;       // plus data[2] for read data length response (bytes)
 
             // The declared length must fit within the bytes received, otherwise ReadError.
             if ((int)RtuMap.Data + requestedLength + CrcBytes > Math.Min(length, data.Length))

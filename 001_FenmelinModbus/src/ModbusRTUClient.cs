@@ -202,6 +202,7 @@ namespace Fenmelin.Modbus
             Address = address;
 
             dataError = "";
+            Disconnect();
             _client = new SerialPort(sComPort, sBaud, sParity, sBits, sStopBits);
             _client.Handshake = Handshake.None;
             // These 200 ms limits apply to single port reads and writes. The overall reply wait is
@@ -243,7 +244,7 @@ namespace Fenmelin.Modbus
         private void HandleError(object sender, SerialErrorReceivedEventArgs e)
         {
             // Runs on the port's event thread and can overwrite a message set by Connect.
-            dataError = e.ToString();
+            dataError = e.EventType.ToString();
         }
 
         public void Connect(string address)
@@ -399,9 +400,9 @@ namespace Fenmelin.Modbus
         public int? WriteRegister<T>(ushort register, T value)
         {
             // The transaction id is 1, and SendFrame stamps the client's address afterwards. A
-            // null response, meaning no reply or not connected, still returns 1.
+            // null response, meaning no reply or not connected, returns 0.
             var response = SendFrame(new WriteHoldingRegister(1, register, ModbusFrame.RdeGetBytes(value)));
-            if (response != null && (response.FunctionCode.Equals(FunctionCode.Timeout) || response.FunctionCode.Equals(FunctionCode.WriteError)))
+            if (response == null || (response.FunctionCode.Equals(FunctionCode.Timeout) || response.FunctionCode.Equals(FunctionCode.WriteError)))
                 return 0;
             return 1;
         }
@@ -468,8 +469,10 @@ namespace Fenmelin.Modbus
 
                             data[numbytes] = _resp;
 
+                            // An exception reply (bit 7 of the function code set) is 5 bytes; read
+                            // and read/write replies carry a byte count.
                             if(numbytes == 2)
-                                numbytes_expected = ((byte)command.FunctionCode <= 4) ? _resp + 5 : 8;
+                                numbytes_expected = (data[1] & 0x80) != 0 ? 5 : ((byte)command.FunctionCode <= 4 || command.FunctionCode == FunctionCode.ReadWriteMultipleRegisters) ? _resp + 5 : 8;
 
                             numbytes++;
 
