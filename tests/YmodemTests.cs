@@ -59,7 +59,9 @@ namespace Fenmelin.Tests
             Assert.Equal(yModemClient.statusCodes.PORT_ERR, client.Connect("/dev/ttyMissing", 115200, 300));
 
             Assert.Equal(yModemClient.statusCodes.GOOD, client.Connect(Env("FENMELIN_SILENT_PORT"), 115200, 300));
-            Assert.Equal(yModemClient.statusCodes.GOOD, client.setupCodeFile(TempFile(100)));
+            string held = TempFile(100);
+            using (File.OpenRead(held))
+                Assert.Equal(yModemClient.statusCodes.GOOD, client.setupCodeFile(held));
             Assert.Equal(yModemClient.statusCodes.TIMEOUT, await client.YmodemSendFile());
             client.Disconnect();
         }

@@ -87,7 +87,7 @@ namespace Fenmelin.YMODEM
                 fileName = Path.GetFileName(binFilePath);
                 fileSize = new FileInfo(binFilePath).Length;
                 // The stream is owned by binReader and is closed only by YmodemSendFile.
-                FileStream binFile = File.Open(binFilePath, FileMode.Open);
+                FileStream binFile = File.Open(binFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 binReader = new BinaryReader(binFile);
             }
             catch
@@ -102,6 +102,8 @@ namespace Fenmelin.YMODEM
         public yModemClient.statusCodes writeMsg(string msg)
         {
             yModemClient.statusCodes status = statusCodes.GOOD;
+            if (_client == null || !_client.IsOpen)
+                return statusCodes.PORT_ERR;
             try
             {
                 byte[] msgData = Encoding.ASCII.GetBytes(msg);
@@ -124,10 +126,17 @@ namespace Fenmelin.YMODEM
         // Source for YMODEM: http://ymodem.sourceforge.net/ymodem.html
         public async Task<statusCodes> YmodemSendFile()
         {
-            statusCodes status = await YmodemSend();
-            // The file is closed whatever the outcome, but only on this path. setupCodeFile must
-            // have succeeded first or binReader is null.
-            binReader.Close();
+            statusCodes status;
+            try
+            {
+                status = await YmodemSend();
+            }
+            finally
+            {
+                // The file is closed whatever the outcome, even when a send throws. setupCodeFile
+                // must have succeeded first or binReader is null.
+                binReader.Close();
+            }
             return status;
         }
 
@@ -217,6 +226,10 @@ namespace Fenmelin.YMODEM
             packetData[i++] = SOH;              // Header
             packetData[i++] = packetNum;
             packetData[i++] = reversePacketNum;
+
+            // Name, zero byte and size must fit the 128 data bytes.
+            if (FileNameBytes.Length + 1 + FileSizeBytes.Length > 128)
+                return statusCodes.FILE_ERR;
 
             // Copy filename and length of file into packetData
             Array.Copy(FileNameBytes, 0, packetData, i, FileNameBytes.Length); // copy filename string
@@ -390,8 +403,8 @@ namespace Fenmelin.YMODEM
 
         private void Write(byte[] writeBuffer, int offset, int count)
         {
-            // Writes to a port that is null or closed are silently dropped, so send methods still
-            // report GOOD in that case.
+            // Writes to a port that is null or closed are silently dropped; writeMsg checks the
+            // port first and reports PORT_ERR.
             if (_client != null && _client.IsOpen)
             {
                 _client.Write(writeBuffer, offset, count);
