@@ -133,7 +133,9 @@ namespace Fenmelin.UI_Library
 			{
 				fenmelinMessageForm.Height = fenmelinMessageForm.lblText.Top + fenmelinMessageForm.lblText.Height + 78;
 			}
-			return fenmelinMessageForm.ShowDialog();
+			DialogResult result = fenmelinMessageForm.ShowDialog();
+			fenmelinMessageForm.Dispose();
+			return result;
 		}
 	}
 }
