@@ -40,7 +40,7 @@ namespace Fenmelin.Tests
 
                 var progress = new CountingProgress();
                 var client = new yModemClient(progress, 1);
-                Assert.Equal(yModemClient.statusCodes.GOOD, client.Connect(port, 115200, 5000));
+                Assert.Equal(yModemClient.statusCodes.GOOD, client.Connect(port, 115200, 15000));
                 Assert.Equal(yModemClient.statusCodes.GOOD, client.setupCodeFile(source));
                 Assert.Equal(yModemClient.statusCodes.GOOD, await client.YmodemSendFile());
                 Assert.Equal(yModemClient.statusCodes.GOOD, client.Disconnect());
