@@ -170,7 +170,7 @@ namespace Fenmelin.Modbus
 
             // The length field counts the unit id, function code and data: 6 header bytes are
             // excluded, e.g. 4 data bytes give 6.
-            ushort length = (ushort)(output.Length - 6); // 6 = start header while count extends past
+            ushort length = (ushort)(output.Length - (int)TcpMap.UnitIdentifier);
 
             Buffer.BlockCopy(new ushort[] { TransactionIdentifer }, 0, output, (int)TcpMap.TransactionIdentifier, 2);
             Buffer.BlockCopy(new ushort[] { ProtocolIdentifier }, 0, output, (int)TcpMap.ProtocolIdentifier, 2);
@@ -215,22 +215,22 @@ namespace Fenmelin.Modbus
         public static ModbusFrame TcpParseByteArray(byte[] data, int length, bool isServer)
         {
             // Must be a minimum of 8 bytes
-            if (length < 8 || data.Length < 8)
+            if (length < TcpOverheadBytes || data.Length < TcpOverheadBytes)
                 return null;
 
             // All requests are required to have the protocol identifier set to zero
-            if (BitConverter.ToUInt16(data, 2) != ProtocolIdentifier)
+            if (BitConverter.ToUInt16(data, (int)TcpMap.ProtocolIdentifier) != ProtocolIdentifier)
                 return null;
 
             ModbusFrame frame = new ModbusFrame();
 
             byte[] arr = new byte[2];
 
-            Buffer.BlockCopy(data, 0, arr, 0, 2);
+            Buffer.BlockCopy(data, (int)TcpMap.TransactionIdentifier, arr, 0, 2);
             Array.Reverse(arr);
             frame.TransactionIdentifer = BitConverter.ToUInt16(arr, 0);
 
-            Buffer.BlockCopy(data, 4, arr, 0, 2);
+            Buffer.BlockCopy(data, (int)TcpMap.Length, arr, 0, 2);
             Array.Reverse(arr);
             // The length field in bytes 4 to 5 includes the unit id and function code, so those 2
             // are taken off.
@@ -271,7 +271,7 @@ namespace Fenmelin.Modbus
                     case FunctionCode.ReadWriteMultipleRegisters:
                         if (frame.Data.Length >= 4)
                         {
-                            Buffer.BlockCopy(data, ((int)TcpMap.Data + 2), arr, 0, 2);
+                            Buffer.BlockCopy(data, (int)TcpMap.RegistersCount, arr, 0, 2);
                             Array.Reverse(arr);
                             frame.RegisterCount = BitConverter.ToUInt16(arr, 0);
                         }
@@ -304,7 +304,7 @@ namespace Fenmelin.Modbus
             // Function codes above ReadInputRegister, but for ReadWriteMultipleRegisters, are taken
             // as 4 data bytes; read and read/write replies use the byte count in data[2] plus that
             // byte itself.
-            int requestedLength = frame.FunctionCode > FunctionCode.ReadInputRegister && frame.FunctionCode != FunctionCode.ReadWriteMultipleRegisters ? 4 : data[2] + 1;       // plus data[2] for read data length response (bytes)
+            int requestedLength = frame.FunctionCode > FunctionCode.ReadInputRegister && frame.FunctionCode != FunctionCode.ReadWriteMultipleRegisters ? 4 : data[(int)RtuMap.Data] + 1;       // plus data[2] for read data length response (bytes)
 
             // The declared length must fit within the bytes received, otherwise ReadError.
             if ((int)RtuMap.Data + requestedLength + CrcBytes > Math.Min(length, data.Length))
@@ -340,7 +340,7 @@ namespace Fenmelin.Modbus
             int i = 0;
             for (pos = 0; pos < len; pos++)
             {
-                crc ^= (ushort)buf[pos];
+                crc ^= buf[pos];
                 i = 8;
                 while (i != 0)
                 {

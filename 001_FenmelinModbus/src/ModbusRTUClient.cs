@@ -472,7 +472,7 @@ namespace Fenmelin.Modbus
                             // An exception reply (bit 7 of the function code set) is 5 bytes; read
                             // and read/write replies carry a byte count.
                             if(numbytes == 2)
-                                numbytes_expected = (data[1] & 0x80) != 0 ? 5 : ((byte)command.FunctionCode <= 4 || command.FunctionCode == FunctionCode.ReadWriteMultipleRegisters) ? _resp + 5 : 8;
+                                numbytes_expected = (data[1] & 0x80) != 0 ? 5 : (command.FunctionCode <= FunctionCode.ReadInputRegister || command.FunctionCode == FunctionCode.ReadWriteMultipleRegisters) ? _resp + 5 : 8;
 
                             numbytes++;
 
