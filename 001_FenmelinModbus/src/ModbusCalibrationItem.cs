@@ -3,7 +3,6 @@ namespace Fenmelin.Modbus
     using System;
     using System.Globalization;
     using System.Text;
-    using static Fenmelin.Modbus.ModbusCalibrationItem;
 
     /// <summary>
     /// One calibration or part-info value held as raw bytes together with its register, type and

@@ -55,16 +55,16 @@ namespace Fenmelin.Modbus
 
         public ModbusRTUClient(int rtuAddress, string comPort, int baud, RtuDataFormat format)
         {
-            ctorHleper(rtuAddress, comPort, baud, format);
+            ctorHelper(rtuAddress, comPort, baud, format);
         }
 
         public ModbusRTUClient(int rtuAddress, string comPort, int baud, RtuDataFormat format, TimeSpan timeout)
         {
             _defaultTimeout = timeout;
-            ctorHleper(rtuAddress, comPort, baud, format);
+            ctorHelper(rtuAddress, comPort, baud, format);
         }
 
-        private void ctorHleper(int rtuAddress, string comPort, int baud, RtuDataFormat format)
+        private void ctorHelper(int rtuAddress, string comPort, int baud, RtuDataFormat format)
         {
             sComPort = comPort;
             Address = rtuAddress;
@@ -302,8 +302,8 @@ namespace Fenmelin.Modbus
             if (!IsConnected())
                 return null;
 
-            // The nine-argument value and the four data bytes below are the frame's constructor
-            // inputs. The data is start register then count, each high byte first.
+            // 9 is the frame's transaction id. The data is start register then count, each high
+            // byte first.
             var command = new ModbusFrame(9, isDiscreteInput ? FunctionCode.ReadDiscreteInput : FunctionCode.ReadHoldingRegisters);
             command.UnitIdentifier = (byte)Address;
             command.Data = new byte[] { (byte)(register >> 8 & 0xFF), (byte)(register & 0xFF), (byte)(count >> 8 & 0xFF), (byte)(count & 0xFF) };
@@ -389,7 +389,6 @@ namespace Fenmelin.Modbus
                         // With exactly two data bytes this takes the value after the count.
                         // Otherwise it takes the first byte.
                         bytelist.Add(result.Data.Length == 2 ? result.Data[1] : result.Data[0]);
-                        Array.Reverse(bytes);
                         return bytelist.ConvertAll(s => (T)(object)s);
                     }
                 }
