@@ -23,7 +23,7 @@ namespace Fenmelin.UI_Library
 			// Runs once the form is first shown, after the caller has appended text. That is the
 			// earliest point where the text box can be scrolled back to the start.
 			Shown += onShown;
-			richTextBoxInfo.MouseMove += richTextBoxMessage_MouseMove;
+			richTextBoxInfo.MouseMove += richTextBoxInfo_MouseMove;
 		}
 
 		public void appendText(string text)
@@ -47,7 +47,7 @@ namespace Fenmelin.UI_Library
 			richTextBoxInfo.ScrollToCaret();
 		}
 
-		private void richTextBoxMessage_MouseMove(object sender, MouseEventArgs e)
+		private void richTextBoxInfo_MouseMove(object sender, MouseEventArgs e)
 		{
 			// Capture is held while the pointer is inside so that MouseMove keeps arriving after
 			// the pointer leaves, which lets capture be released.

@@ -21,42 +21,42 @@ namespace Fenmelin.UI_Library
 		/// </summary>
 		public static DialogResult Show(string Text, string Title, MessageBoxButtons buttons, MessageBoxIcon icon)
 		{
-			eDialogButtons eDialogButtons = eDialogButtons.OK;
-			Image Image = null;
+			eDialogButtons dialogButtons = eDialogButtons.OK;
+			Image image = null;
 			switch (buttons)
 			{
 			case MessageBoxButtons.OK:
-				eDialogButtons = eDialogButtons.OK;
+				dialogButtons = eDialogButtons.OK;
 				break;
 			case MessageBoxButtons.OKCancel:
-				eDialogButtons = eDialogButtons.OKCancel;
+				dialogButtons = eDialogButtons.OKCancel;
 				break;
 			case MessageBoxButtons.YesNo:
-				eDialogButtons = eDialogButtons.YesNo;
+				dialogButtons = eDialogButtons.YesNo;
 				break;
 			case MessageBoxButtons.YesNoCancel:
-				eDialogButtons = eDialogButtons.YesNoCancel;
+				dialogButtons = eDialogButtons.YesNoCancel;
 				break;
 			}
 			switch (icon)
 			{
 			case MessageBoxIcon.None:
-				Image = null;
+				image = null;
 				break;
 			case MessageBoxIcon.Question:
-				Image = SystemIcons.Question.ToBitmap();
+				image = SystemIcons.Question.ToBitmap();
 				break;
 			case MessageBoxIcon.Hand:
-				Image = SystemIcons.Error.ToBitmap();
+				image = SystemIcons.Error.ToBitmap();
 				break;
 			case MessageBoxIcon.Exclamation:
-				Image = SystemIcons.Warning.ToBitmap();
+				image = SystemIcons.Warning.ToBitmap();
 				break;
 			case MessageBoxIcon.Asterisk:
-				Image = SystemIcons.Information.ToBitmap();
+				image = SystemIcons.Information.ToBitmap();
 				break;
 			}
-			return Show(Text, Title, eDialogButtons, Image);
+			return Show(Text, Title, dialogButtons, image);
 		}
 
 		/// <summary>
